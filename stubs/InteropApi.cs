@@ -54,12 +54,12 @@ namespace NationalInstruments.TestStand.Interop.API
 
         public int[] GetLowerBounds()
         {
-            return (int[])mLowerBounds.Clone();
+            return mLowerBounds;
         }
 
         public int[] GetDimensionsSizes()
         {
-            return (int[])mSizes.Clone();
+            return mSizes;
         }
     }
 
