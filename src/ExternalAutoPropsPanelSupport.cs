@@ -373,9 +373,9 @@ namespace NationalInstruments.TestStand.Utility
 
                             // Builds lookup strings such as "[1][0]", one bracket per dimension in
                             // index order.
-                            string arayIndexStr = nda.GetIndexStr();
+                            string arrayIndexStr = nda.GetIndexStr();
 
-                            PropertyObject tsArrayElemProp = tsProp.GetPropertyObject(arayIndexStr, 0);   
+                            PropertyObject tsArrayElemProp = tsProp.GetPropertyObject(arrayIndexStr, 0);   
 
                             object arrayElemDnValue = ConvertTSPropertyToDnValue(dnElementType, tsArrayElemProp);
 
