@@ -229,9 +229,7 @@ namespace NationalInstruments.TestStand.Utility
 
             object retValue = null;
 
-            PropertyValueTypes valueType = tsProp.Type.ValueType;
-
-            switch(valueType)
+            switch(tsProp.Type.ValueType)
 
             {
 
